@@ -54,6 +54,8 @@ public sealed class AppBootstrap : IDisposable
     /// </summary>
     public void Start(bool showWindowOnLaunch)
     {
+        RefreshScreens();
+        Microsoft.Win32.SystemEvents.DisplaySettingsChanged += RefreshScreens;
         RegisterHotkeys();
         ObserveState();
         if (showWindowOnLaunch) ShowWindow();
@@ -61,6 +63,9 @@ public sealed class AppBootstrap : IDisposable
         // Fire-and-forget; startup does not wait for the update check.
         _ = UpdateChecker.CheckAsync(_state);
     }
+
+    /// <summary>The monitors as they are now; run at start and on every display change.</summary>
+    private void RefreshScreens(object? sender = null, EventArgs? e = null) => _state.Screens = ScreenLayout.Current();
 
     private static Icon LoadTrayIcon()
     {
@@ -138,17 +143,17 @@ public sealed class AppBootstrap : IDisposable
                 lastTakeover = t;
                 // With the HUD disabled a new takeover still updates lastTakeover but only hides
                 // the HUD.
-                if (!_state.HudEnabled) { _hud.Hide(force: true); return; }
-                _hud.Show(_state.DisplayName(t.DongleId), Palette.Color(t.DongleId), HudAnchor(t.Edge, t.ScreenUuid), durationMs: 2600);
+                if (!_state.HudEnabled) { _hud.Hide(animated: false); return; }
+                _hud.Show(_state.DisplayName(t.DongleId), Palette.Color(t.DongleId), HudAnchor(t.Edge, t.ScreenUuid), autoHideAfterMs: 2600);
                 return;
             }
             else if (_state.HudEnabled && lastTakeover is Takeover last)
             {
-                _hud.Show("Local", Palette.Color(last.DongleId), HudAnchor(last.Edge, last.ScreenUuid), durationMs: 2600);
+                _hud.Show("Local", Palette.Color(last.DongleId), HudAnchor(last.Edge, last.ScreenUuid), autoHideAfterMs: 2600);
             }
             else
             {
-                _hud.Hide(force: true);
+                _hud.Hide(animated: false);
             }
             // Reached only on a null takeover, so the next null without an intervening takeover
             // hides the HUD instead of repeating "Local".
@@ -308,7 +313,7 @@ public sealed class AppBootstrap : IDisposable
         {
             var actions = new ConfigActions
             {
-                Connect = id => _ = _dongleManager.Connect(id, manual: false),
+                Connect = id => _ = _dongleManager.Connect(id, manual: true),
                 Disconnect = id => _dongleManager.Disconnect(id),
                 Identify = id => _ = _dongleManager.Identify(id),
                 ToggleCapture = on => SetCapture(on),
@@ -340,6 +345,7 @@ public sealed class AppBootstrap : IDisposable
         // Capture stops before the dongle manager is disposed, since the capture controller sends
         // through it.
         _capture.Stop();
+        Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= RefreshScreens;
         _hotkeys.Dispose();
         _dongleManager.Dispose();
         _trayIcon.Dispose();
