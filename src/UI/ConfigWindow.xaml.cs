@@ -1066,7 +1066,13 @@ public sealed class ConfigWindow : Window
         // Version can be null, in which case the label reads just "TargetFlow ".
         var version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
 
-        stack.Children.Add(new TextBlock { Text = $"TargetFlow {version}", FontSize = 10, Foreground = Brushes.Gray, Margin = new Thickness(0, 12, 0, 0) });
+        var versionRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 12, 0, 0) };
+        versionRow.Children.Add(new TextBlock { Text = $"TargetFlow {version}", FontSize = 10, Foreground = Brushes.Gray });
+        // Filled in when the update check at start finds a newer version, even with the window open.
+        var update = new TextBlock { FontSize = 10, Foreground = Brushes.SteelBlue, Margin = new Thickness(8, 0, 0, 0) };
+        update.SetBinding(TextBlock.TextProperty, new Binding(nameof(AppState.AvailableUpdate)) { Source = _state, StringFormat = "- version {0} is available" });
+        versionRow.Children.Add(update);
+        stack.Children.Add(versionRow);
 
         return Scrollable(stack);
     }
