@@ -118,6 +118,14 @@ public sealed class DongleManager : IDisposable
     public void SendConsumer(Guid id, ushort usage) =>
         _ = Send(id, new[] { ConsumerReport, (byte)usage, (byte)(usage >> 8) });
 
+    /// <summary>Releases every key, button and media key on the dongle.</summary>
+    public void ReleaseAll(Guid id)
+    {
+        SendKeyboard(id, 0, Array.Empty<byte>());
+        SendMouse(id, 0, 0, 0, 0);
+        SendConsumer(id, 0);
+    }
+
     /// <summary>
     /// Types the text on a US layout, one press and release a character, with an optional delay
     /// (plus or minus a random jitter) after each; characters with no key are skipped.

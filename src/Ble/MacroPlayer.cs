@@ -40,9 +40,7 @@ public sealed class MacroPlayer
             finally
             {
                 // However the script ended, nothing stays held on the dongle.
-                _dongles.SendKeyboard(dongleId, 0, Array.Empty<byte>());
-                _dongles.SendMouse(dongleId, 0, 0, 0, 0);
-                _dongles.SendConsumer(dongleId, 0);
+                _dongles.ReleaseAll(dongleId);
                 Interlocked.Decrement(ref _running);
             }
         });

@@ -239,8 +239,7 @@ public sealed class EdgeCaptureController
         _target = null;
         _keys.Clear();
         _buttons = 0;
-        _dongles.SendKeyboard(id, 0, _keys);
-        _dongles.SendMouse(id, 0, 0, 0, 0);
+        _dongles.ReleaseAll(id);
         _hooks.SetCursorPos(_home.X, _home.Y);
         _last = _home;
         _state.SetTakeover(null);
