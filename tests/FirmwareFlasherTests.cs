@@ -10,11 +10,15 @@ public class FirmwareFlasherTests : IDisposable
 
     public void Dispose() => Directory.Delete(_folder, recursive: true);
 
-    private string Drive(string name, string boardId)
+    // What the boot ROMs write into INFO_UF2.TXT.
+    private const string PicoWInfo = "UF2 Bootloader v3.0\nModel: Raspberry Pi RP2\nBoard-ID: RPI-RP2\n";
+    private const string Pico2WInfo = "UF2 Bootloader v1.0\nModel: Raspberry Pi RP2350\nBoard-ID: RP2350\n";
+
+    private string Drive(string name, string info)
     {
         var root = Path.Combine(_folder, name);
         Directory.CreateDirectory(root);
-        File.WriteAllText(Path.Combine(root, "INFO_UF2.TXT"), $"UF2 Bootloader v1.0\nModel: Raspberry Pi\nBoard-ID: {boardId}\n");
+        File.WriteAllText(Path.Combine(root, "INFO_UF2.TXT"), info);
         return root;
     }
 
@@ -25,17 +29,19 @@ public class FirmwareFlasherTests : IDisposable
     }
 
     [Fact]
-    public async Task A_Pico_2_W_drive_is_listed_and_flashed_with_its_image()
+    public async Task Pico_W_and_Pico_2_W_drives_are_listed_and_flashed_with_their_image()
     {
-        var pico2 = Drive("E", "RP2350-Pico2W");
-        Drive("F", "SAMD21-Other");
-        Directory.CreateDirectory(Path.Combine(_folder, "G"));
+        var picoW = Drive("E", PicoWInfo);
+        var pico2 = Drive("F", Pico2WInfo);
+        Drive("G", "UF2 Bootloader v1.0\nModel: Other\nBoard-ID: SAMD21-Other\n");
+        Directory.CreateDirectory(Path.Combine(_folder, "H"));
         var images = Path.Combine(AppContext.BaseDirectory, "firmware");
         using var flasher = new FirmwareFlasher(() => Directory.GetDirectories(_folder), images);
         await Until(() => flasher.Volumes.Count > 0);
 
-        var volume = Assert.Single(flasher.Volumes);
-        Assert.Equal((FirmwareBoard.Pico2W, pico2), (volume.Board, volume.Path));
+        Assert.Equal(new[] { (FirmwareBoard.PicoW, picoW), (FirmwareBoard.Pico2W, pico2) },
+            flasher.Volumes.Select(v => (v.Board, v.Path)).OrderBy(v => v.Path));
+        var volume = flasher.Volumes.Single(v => v.Board == FirmwareBoard.PicoW);
         var finished = new TaskCompletionSource();
         flasher.PropertyChanged += (_, e) =>
         {
@@ -45,13 +51,13 @@ public class FirmwareFlasherTests : IDisposable
         await finished.Task.WaitAsync(TimeSpan.FromSeconds(10));
 
         Assert.False(flasher.StatusIsError, flasher.Status);
-        Assert.Equal(File.ReadAllBytes(Path.Combine(images, "Pico2W.uf2")), File.ReadAllBytes(Path.Combine(pico2, "Pico2W.uf2")));
+        Assert.Equal(File.ReadAllBytes(Path.Combine(images, "PicoW.uf2")), File.ReadAllBytes(Path.Combine(picoW, "PicoW.uf2")));
     }
 
     [Fact]
     public async Task Flashing_without_the_boards_image_ends_in_an_error()
     {
-        Drive("E", "RP2040");
+        Drive("E", PicoWInfo);
         using var flasher = new FirmwareFlasher(() => Directory.GetDirectories(_folder), Path.Combine(_folder, "no-images"));
         await Until(() => flasher.Volumes.Count > 0);
 

@@ -57,7 +57,7 @@ public sealed class FirmwareFlasher : INotifyPropertyChanged, IDisposable
                 continue;
             }
             FirmwareBoard? board = boardId.Contains("RP2350") ? FirmwareBoard.Pico2W
-                : boardId.Contains("RP2040") ? FirmwareBoard.PicoW : null;
+                : boardId.Contains("RPI-RP2") ? FirmwareBoard.PicoW : null;
             if (board is FirmwareBoard b) found.Add(new FirmwareVolume($"{root}|{b}", b, root));
         }
         if (found.SequenceEqual(Volumes)) return;
