@@ -42,7 +42,7 @@ public class DongleManagerTests : IDisposable
         Assert.Equal(DongleConnectionState.Disconnected, Listed(dongle).State);
         Assert.Empty(_state.BondedDongleIds);
 
-        await _manager.Connect(dongle.Id, manual: true);
+        await _manager.Connect(dongle.Id, manual: false);
 
         Assert.Equal(DongleConnectionState.Connected, Listed(dongle).State);
     }
@@ -67,7 +67,8 @@ public class DongleManagerTests : IDisposable
         Assert.Equal(DongleConnectionState.Disconnected, Listed(dongle).State);
         Assert.False(dongle.Connected);
 
-        await _manager.Connect(dongle.Id, manual: true);
+        // As the Connect button calls it.
+        await _manager.Connect(dongle.Id, manual: false);
         Assert.Equal(DongleConnectionState.Connected, Listed(dongle).State);
         // Asked for again, it reconnects by itself after a drop.
         _radio.Drop(dongle);

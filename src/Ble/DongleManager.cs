@@ -60,12 +60,13 @@ public sealed class DongleManager : IDisposable
     }
 
     /// <summary>
-    /// Connecting, then Connected or Disconnected with the reason in LastError. A manual connect
-    /// (the user asked) lets auto-connect reconnect a dongle the user had disconnected.
+    /// Connecting, then Connected or Disconnected with the reason in LastError. Auto-connect never
+    /// asks for a dongle the user disconnected, so connecting one is the user asking for it again:
+    /// the hold is lifted and auto-connect reconnects it after a drop.
     /// </summary>
     public async Task Connect(Guid id, bool manual)
     {
-        if (manual) _heldBack.Remove(id);
+        _heldBack.Remove(id);
         var dongle = _state.Dongles.FirstOrDefault(d => d.Id == id);
         if (dongle is null || dongle.State != DongleConnectionState.Disconnected) return;
         _state.SetDongleState(id, DongleConnectionState.Connecting, null);

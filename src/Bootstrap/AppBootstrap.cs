@@ -313,7 +313,7 @@ public sealed class AppBootstrap : IDisposable
         {
             var actions = new ConfigActions
             {
-                Connect = id => _ = _dongleManager.Connect(id, manual: true),
+                Connect = id => _ = _dongleManager.Connect(id, manual: false),
                 Disconnect = id => _dongleManager.Disconnect(id),
                 Identify = id => _ = _dongleManager.Identify(id),
                 ToggleCapture = on => SetCapture(on),
