@@ -50,7 +50,12 @@ public sealed class WindowsDongleRadio : IDongleRadio
             RadioStateChanged?.Invoke("Unavailable");
             return;
         }
-        _radio.StateChanged += (r, _) => RadioStateChanged?.Invoke(Describe(r.State));
+        _radio.StateChanged += (r, _) =>
+        {
+            // Windows aborts the watcher while the radio is off; it scans again once the radio is on.
+            if (r.State == RadioState.On && _watcher.Status != BluetoothLEAdvertisementWatcherStatus.Started) _watcher.Start();
+            RadioStateChanged?.Invoke(Describe(r.State));
+        };
         RadioStateChanged?.Invoke(Describe(_radio.State));
     }
 
