@@ -10,7 +10,7 @@ namespace TargetFlow.Tests;
 public class CaptureTests : IDisposable
 {
     private const int MouseMove = 0x0200, LeftDown = 0x0201, LeftUp = 0x0202, Wheel = 0x020A;
-    private const int VkLeftCtrl = 0xA2, VkLeftAlt = 0xA4, VkLeftWin = 0x5B, VkC = 0x43;
+    private const int VkLeftCtrl = 0xA2, VkLeftAlt = 0xA4, VkLeftWin = 0x5B, VkLeftShift = 0xA0, VkC = 0x43, VkV = 0x56;
 
     private static readonly ScreenInfo Main = new("main", "Main", new RectD(0, 0, 1920, 1080));
     private static readonly ScreenInfo Right = new("right", "Right", new RectD(1920, 0, 1920, 1080));
@@ -108,7 +108,7 @@ public class CaptureTests : IDisposable
     }
 
     [Fact]
-    public void Holding_Ctrl_Alt_Win_releases_everything_and_returns_control()
+    public void Ctrl_Alt_Win_pressed_and_let_go_releases_everything_and_returns_control()
     {
         Move(0, 500);
         _hooks.Mouse!(LeftDown, 960, 540, 0);
@@ -117,13 +117,53 @@ public class CaptureTests : IDisposable
         Assert.NotEqual(0, _mac.Modifiers);
 
         Assert.True(Key(true, VkLeftWin));
+        // The chord is this PC's: the dongle has everything released at once, control stays until it is let go.
+        Assert.Equal((0, 0, 0), (_mac.Modifiers, _mac.HeldKeys.Length, _mac.Buttons));
+        Assert.Equal("Mac", _state.ActiveMode);
+        Key(false, VkLeftWin);
+        Key(false, VkLeftAlt);
+        Assert.True(Key(false, VkLeftCtrl));
 
         Assert.Null(_takeovers.Last());
         Assert.Equal("Local", _state.ActiveMode);
         Assert.Equal((0, 0, 0), (_mac.Modifiers, _mac.HeldKeys.Length, _mac.Buttons));
         // The local pointer comes back just inside the edge it left by, and local input flows again.
         Assert.Equal((40, 500), _hooks.Cursor);
-        Assert.False(Key(false, VkLeftWin));
+        Assert.False(Key(true, VkC));
+    }
+
+    [Fact]
+    public void A_takeover_by_hotkey_stays_when_its_chord_is_let_go()
+    {
+        int[] chord = { VkLeftCtrl, VkLeftAlt, VkLeftWin, VkLeftShift, 0x31 };
+        foreach (var vk in chord) Assert.False(Key(true, vk));
+        _capture.TakeOver(_mac.Id); // Ctrl-Alt-Win-Shift-1's action, from WM_HOTKEY
+
+        // Windows saw these keys go down, so it sees them go up; the dongle gets none of them.
+        foreach (var vk in chord.Reverse()) Assert.False(Key(false, vk));
+
+        Assert.Equal(_mac.Id, _state.ActiveDongleId);
+        Assert.Empty(_mac.Presses);
+        Assert.True(Key(true, VkC));
+        Assert.Equal("c", _mac.Text);
+    }
+
+    [Fact]
+    public void During_a_takeover_Ctrl_Alt_Win_and_a_key_runs_its_hotkey_and_keeps_control()
+    {
+        var ran = new List<(uint, uint, Guid?)>();
+        _capture.RunHotkey = (vk, modifiers) => ran.Add((vk, modifiers, _state.ActiveDongleId));
+        Move(0, 500);
+        Key(true, VkC);
+
+        int[] chord = { VkLeftCtrl, VkLeftAlt, VkLeftWin, VkV };
+        foreach (var vk in chord) Assert.True(Key(true, vk));
+        foreach (var vk in chord.Reverse()) Assert.True(Key(false, vk));
+
+        Assert.Equal(((uint)VkV, 11u, (Guid?)_mac.Id), ran.Single());
+        Assert.Equal(_mac.Id, _state.ActiveDongleId);
+        Assert.Equal((0, 0), (_mac.Modifiers, _mac.HeldKeys.Length));
+        Assert.Equal("c", _mac.Text);
     }
 
     [Fact]

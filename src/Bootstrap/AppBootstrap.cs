@@ -36,6 +36,7 @@ public sealed class AppBootstrap : IDisposable
         // is built first.
         _dongleManager = new DongleManager(_state);
         _capture = new EdgeCaptureController(_state, _dongleManager);
+        _capture.RunHotkey = _hotkeys.Run;
         _clipboard = new ClipboardTyper(_dongleManager);
         _macroPlayer = new MacroPlayer(_dongleManager);
         // Falls back to the stock application icon when the asset file is absent, so the tray icon

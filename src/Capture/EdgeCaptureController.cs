@@ -8,8 +8,9 @@ namespace TargetFlow.Capture;
 
 /// <summary>
 /// Capture: while local, watches the pointer for a bound screen edge and takes control of that
-/// edge's dongle; while controlling, swallows local input and forwards it to the dongle. Holding
-/// Ctrl+Alt+Win gives control back. All coordinates are physical pixels.
+/// edge's dongle; while controlling, swallows local input and forwards it to the dongle. A
+/// Ctrl+Alt+Win chord belongs to this PC: with a key, it runs that hotkey; let go alone, it gives
+/// control back. All coordinates are physical pixels.
 /// </summary>
 public sealed class EdgeCaptureController
 {
@@ -42,10 +43,24 @@ public sealed class EdgeCaptureController
     private readonly List<byte> _keys = new();
     private (Guid Dongle, Edge Edge, string Screen)? _pressing;
     private double _pressure;
+    private Chord _chord;
+
+    /// <summary>
+    /// A Ctrl+Alt+Win chord held during a takeover: Held, or Used once a key was pressed in it; Local
+    /// when it was held as control was taken (the hotkey that took it): Windows saw it go down, so it
+    /// sees it go up.
+    /// </summary>
+    private enum Chord { None, Held, Used, Local }
 
     public EdgeCaptureController(AppState state, DongleManager dongles) : this(state, dongles, new InputHooks())
     {
     }
+
+    /// <summary>
+    /// Runs the hotkey registered for a virtual key and modifiers (MOD_ mask), for a chord that the
+    /// hook swallowed during a takeover.
+    /// </summary>
+    public Action<uint, uint>? RunHotkey { get; set; }
 
     internal EdgeCaptureController(AppState state, DongleManager dongles, InputHooks hooks)
     {
@@ -93,10 +108,30 @@ public sealed class EdgeCaptureController
         var bit = KeycodeMap.ModifierBit(vk);
         _localModifiers = down ? (byte)(_localModifiers | bit) : (byte)(_localModifiers & ~bit);
         if (_target is not Guid id) return false;
-        if ((_localModifiers & 0x11) != 0 && (_localModifiers & 0x44) != 0 && (_localModifiers & 0x88) != 0)
+        if (_chord == Chord.None && down && HoldsChord())
         {
-            ReturnControl();
-            return true;
+            // The chord is this PC's: the dongle gets everything released and nothing more of it.
+            _chord = Chord.Held;
+            _keys.Clear();
+            _buttons = 0;
+            _dongles.ReleaseAll(id);
+        }
+        if (_chord != Chord.None)
+        {
+            var swallow = _chord != Chord.Local;
+            if (swallow && down && bit == 0)
+            {
+                _chord = Chord.Used;
+                // MOD_ALT | MOD_CONTROL | MOD_WIN, plus MOD_SHIFT.
+                RunHotkey?.Invoke((uint)vk, (_localModifiers & 0x22) != 0 ? 15u : 11u);
+            }
+            else if (_localModifiers == 0)
+            {
+                // Let go with no key pressed in it: control comes back.
+                if (_chord == Chord.Held) ReturnControl();
+                _chord = Chord.None;
+            }
+            return swallow;
         }
         if (bit == 0 && KeycodeMap.Usage(vk, extended) is byte usage)
         {
@@ -107,6 +142,9 @@ public sealed class EdgeCaptureController
         _dongles.SendKeyboard(id, modifiers, _keys);
         return true;
     }
+
+    private bool HoldsChord() =>
+        (_localModifiers & 0x11) != 0 && (_localModifiers & 0x44) != 0 && (_localModifiers & 0x88) != 0;
 
     private bool OnMouse(int message, int x, int y, int mouseData)
     {
@@ -202,6 +240,8 @@ public sealed class EdgeCaptureController
     private void Take(Guid id, Edge? edge, ScreenInfo? screen)
     {
         _target = id;
+        // A chord held now took control (or, kept, moves it between dongles): letting it go keeps it.
+        _chord = !HoldsChord() ? Chord.None : _chord == Chord.None ? Chord.Local : _chord;
         _keys.Clear();
         (_buttons, _restX, _restY, _wheelRest) = (0, 0, 0, 0);
         _home = edge switch

@@ -18,6 +18,7 @@ public sealed class HotkeyManager : IDisposable
     // Style 0: never shown.
     private readonly HwndSource _window = new(0, 0, 0, 0, 0, "TargetFlow hotkeys", IntPtr.Zero);
     private readonly Dictionary<int, Action> _actions = new();
+    private readonly Dictionary<(uint Vk, uint Modifiers), Action> _byKey = new();
     private int _lastId;
 
     public HotkeyManager()
@@ -29,13 +30,23 @@ public sealed class HotkeyManager : IDisposable
     public void Register(uint vk, uint modifiers, Action action)
     {
         var id = ++_lastId;
-        if (NativeMethods.RegisterHotKey(_window.Handle, id, modifiers, vk)) _actions[id] = action;
+        if (NativeMethods.RegisterHotKey(_window.Handle, id, modifiers, vk)) _actions[id] = _byKey[(vk, modifiers)] = action;
+    }
+
+    /// <summary>
+    /// Runs the action registered for the key and modifiers, as WM_HOTKEY would: capture swallows
+    /// those keys during a takeover. Queued, so it does not run inside the keyboard hook.
+    /// </summary>
+    public void Run(uint vk, uint modifiers)
+    {
+        if (_byKey.TryGetValue((vk, modifiers), out var action)) _window.Dispatcher.BeginInvoke(action);
     }
 
     public void UnregisterAll()
     {
         foreach (var id in _actions.Keys) NativeMethods.UnregisterHotKey(_window.Handle, id);
         _actions.Clear();
+        _byKey.Clear();
         _lastId = 0;
     }
 
