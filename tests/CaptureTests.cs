@@ -158,11 +158,13 @@ public class CaptureTests : IDisposable
 
         int[] chord = { VkLeftCtrl, VkLeftAlt, VkLeftWin, VkV };
         foreach (var vk in chord) Assert.True(Key(true, vk));
+        Assert.True(Move(960 + 50, 540));
         foreach (var vk in chord.Reverse()) Assert.True(Key(false, vk));
 
         Assert.Equal(((uint)VkV, 11u, (Guid?)_mac.Id), ran.Single());
         Assert.Equal(_mac.Id, _state.ActiveDongleId);
-        Assert.Equal((0, 0), (_mac.Modifiers, _mac.HeldKeys.Length));
+        // Nothing of the chord reached the dongle, the pointer move in it neither.
+        Assert.Equal((0, 0, 960), (_mac.Modifiers, _mac.HeldKeys.Length, _mac.X));
         Assert.Equal("c", _mac.Text);
     }
 

@@ -156,6 +156,7 @@ public sealed class EdgeCaptureController
             // The move that took control is swallowed, or Windows would apply it after the warp.
             return _target is not null;
         }
+        if (_chord is Chord.Held or Chord.Used) return true;
         switch (message)
         {
             case WmMouseMove:
