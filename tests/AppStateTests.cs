@@ -44,12 +44,14 @@ public class AppStateTests : IDisposable
         Assert.Equal(new[] { work.Id }, switched);
         Assert.Equal(work, _state.ActiveProfile);
         Assert.Contains(nameof(AppState.ActiveProfileId), _changes);
-        for (var waited = 0; waited < 5000 && !(File.Exists($"{_folder}/left") && File.Exists($"{_folder}/arrived")); waited += 50)
+        // The shell creates a file before it writes to it: wait for the words, not the files.
+        string Read(string name) => File.Exists($"{_folder}/{name}") ? File.ReadAllText($"{_folder}/{name}").Trim() : "";
+        for (var waited = 0; waited < 5000 && (Read("left") == "" || Read("arrived") == ""); waited += 50)
         {
             await Task.Delay(50);
         }
-        Assert.Equal("arrived", File.ReadAllText($"{_folder}/arrived").Trim());
-        Assert.Equal("left", File.ReadAllText($"{_folder}/left").Trim());
+        Assert.Equal("arrived", Read("arrived"));
+        Assert.Equal("left", Read("left"));
     }
 
     [Fact]
