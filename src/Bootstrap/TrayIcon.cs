@@ -25,12 +25,15 @@ public sealed class TrayIcon : IDisposable
         _icon = new NotifyIcon { Icon = icon, Text = tooltip, Visible = true, ContextMenuStrip = _menu };
         // The handle must exist before Opening is relied on.
         _ = _menu.Handle; // force handle creation so Opening fires reliably
-        _menu.Opening += (_, _) =>
+        _menu.Opening += (_, e) =>
         {
             // Items are rebuilt on each opening, so menu contents always match the callback's
             // current output.
             _menu.Items.Clear();
             BuildMenu?.Invoke(_menu.Items);
+            // The strip cancels the opening when it had no items before this handler ran (the
+            // first time); what decides is whether the rebuilt menu has any.
+            e.Cancel = _menu.Items.Count == 0;
         };
         _icon.MouseUp += (_, e) =>
         {
