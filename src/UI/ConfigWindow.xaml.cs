@@ -94,7 +94,12 @@ public sealed class ConfigWindow : Window
         RebuildProfiles();
     }
 
-    private void OnMacrosCollectionChanged(object? sender, NotifyCollectionChangedEventArgs e) => RebuildMacros();
+    private void OnMacrosCollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
+    {
+        RebuildMacros();
+        // The profile popups' macro pickers list the macros too.
+        RebuildProfiles();
+    }
 
     /// <summary>
     /// This covers whole-property changes, including a collection being replaced outright.
@@ -125,6 +130,11 @@ public sealed class ConfigWindow : Window
                     break;
                 case nameof(AppState.Macros):
                     RebuildMacros();
+                    RebuildProfiles();
+                    break;
+                case nameof(AppState.AllowSharedEdges):
+                    // The map and the edge rows show which edges can be bound.
+                    RebuildEdges();
                     break;
             }
     }

@@ -42,9 +42,10 @@ public class OverlayWindowBase : Window
     /// </summary>
     protected double DpiScale => NativeMethods.GetDpiForWindow(EnsureHandle()) / 96.0;
 
-    /// <summary>Place & size the window in exact physical pixels (SWP_NOACTIVATE).</summary>
+    /// <summary>Place & size the window in exact physical pixels (SWP_NOACTIVATE); creates the
+    /// handle first when the window has not been shown yet.</summary>
     protected void SetPixelBounds(int x, int y, int width, int height) =>
-        NativeMethods.SetWindowPos(new WindowInteropHelper(this).Handle,
+        NativeMethods.SetWindowPos(EnsureHandle(),
             NativeMethods.HWND_TOPMOST, x, y, width, height,
             NativeMethods.SWP_NOACTIVATE |
             NativeMethods.SWP_SHOWWINDOW);
