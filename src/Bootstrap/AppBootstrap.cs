@@ -200,7 +200,7 @@ public sealed class AppBootstrap : IDisposable
             Edge.Right => (frame.MaxX - 120, frame.MinY + frame.Height / 2),
             Edge.Top => (frame.MinX + frame.Width / 2, frame.MinY + 80),
             Edge.Bottom => (frame.MinX + frame.Width / 2, frame.MaxY - 80),
-            _ => ((double, double)?)null,
+            _ => null,
         };
     }
 

@@ -393,7 +393,7 @@ public sealed class ConfigWindow : Window
 
         var border = new Border
         {
-            Background = System.Windows.SystemColors.WindowBrush,
+            Background = SystemColors.WindowBrush,
             BorderBrush = Brushes.Gray,
             BorderThickness = new Thickness(1),
             Child = panel,
@@ -691,7 +691,7 @@ public sealed class ConfigWindow : Window
 
         var border = new Border
         {
-            Background = System.Windows.SystemColors.WindowBrush,
+            Background = SystemColors.WindowBrush,
             BorderBrush = Brushes.Gray,
             BorderThickness = new Thickness(1),
             Child = panel,

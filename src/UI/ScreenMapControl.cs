@@ -67,7 +67,7 @@ public static class Palette
         return hash;
     }
 
-    public static System.Windows.Media.SolidColorBrush Brush(Guid id) => new(Color(id));
+    public static SolidColorBrush Brush(Guid id) => new(Color(id));
 }
 
 /// <summary>Scaled miniature virtual desktop with per-screen colored linking indicators and
@@ -83,8 +83,7 @@ public sealed class ScreenMapControl : Canvas
 
     public ScreenMapControl()
     {
-        Background = new System.Windows.Media.SolidColorBrush(
-            System.Windows.Media.Color.FromArgb(24, 128, 128, 128));
+        Background = new SolidColorBrush(Color.FromArgb(24, 128, 128, 128));
         // Re-rendering on resize is needed because the fit scale depends on the actual size.
         SizeChanged += (_, _) => Render();
     }
@@ -144,16 +143,13 @@ public sealed class ScreenMapControl : Canvas
             RadiusX = 4,
             RadiusY = 4,
             Fill = selected
-                ? new System.Windows.Media.SolidColorBrush(
-                    System.Windows.Media.Color.FromArgb(46, 0, 120, 212))
-                : new System.Windows.Media.SolidColorBrush(
-                    System.Windows.Media.Color.FromArgb(26, 128, 128, 128)),
+                ? new SolidColorBrush(Color.FromArgb(46, 0, 120, 212))
+                : new SolidColorBrush(Color.FromArgb(26, 128, 128, 128)),
             Stroke = selected
-                ? new System.Windows.Media.SolidColorBrush(
-                    System.Windows.Media.Color.FromRgb(0, 120, 212))
-                : System.Windows.Media.Brushes.Gray,
+                ? new SolidColorBrush(Color.FromRgb(0, 120, 212))
+                : Brushes.Gray,
             StrokeThickness = selected ? 2 : 1,
-            Cursor = System.Windows.Input.Cursors.Hand,
+            Cursor = Cursors.Hand,
         };
         SetLeft(tile, r.X);
         SetTop(tile, r.Y);
@@ -169,19 +165,19 @@ public sealed class ScreenMapControl : Canvas
             Width = Math.Max(0, r.Width - 8),
             IsHitTestVisible = false,
         };
-        label.Measure(new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity));
+        label.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
         SetLeft(label, r.X + 4);
         SetTop(label, r.Y + Math.Max(0, (r.Height - label.DesiredSize.Height) / 2));
         Children.Add(label);
     }
 
-    private void DrawBar(Rect bar, System.Windows.Media.Color color)
+    private void DrawBar(Rect bar, Color color)
     {
         var rect = new Rectangle
         {
             Width = Math.Max(0, bar.Width),
             Height = Math.Max(0, bar.Height),
-            Fill = new System.Windows.Media.SolidColorBrush(color),
+            Fill = new SolidColorBrush(color),
             IsHitTestVisible = false,
         };
         SetLeft(rect, bar.X);

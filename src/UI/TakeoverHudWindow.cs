@@ -27,14 +27,14 @@ public sealed class TakeoverHudWindow : OverlayWindowBase
         _hideTimer?.Stop();
         var content = BuildContent(target, color);
         Content = content;
-        content.Measure(new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity));
+        content.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
         var desired = content.DesiredSize;
         Width = desired.Width;
         Height = desired.Height;
         var dpi = DpiScale;
         // Content is measured in WPF units and scaled by DPI to physical pixels; a 200-wide
         // capsule at 1.5 scale becomes 300 pixels.
-        var sizePx = new System.Windows.Size(desired.Width * dpi, desired.Height * dpi);
+        var sizePx = new Size(desired.Width * dpi, desired.Height * dpi);
         var (left, top) = OriginFor(anchor, sizePx);
         // Size is rounded up so the scaled content is not clipped by a fraction of a pixel.
         SetPixelBounds((int)left, (int)top, (int)Math.Ceiling(sizePx.Width),
@@ -100,7 +100,7 @@ public sealed class TakeoverHudWindow : OverlayWindowBase
         _fadeTimer.Start();
     }
 
-    private (double, double) OriginFor((double X, double Y)? anchor, System.Windows.Size size)
+    private (double, double) OriginFor((double X, double Y)? anchor, Size size)
     {
         var screens = ScreenLayout.Current();
         RectD target;
@@ -138,7 +138,7 @@ public sealed class TakeoverHudWindow : OverlayWindowBase
         {
             Width = 14,
             Height = 14,
-            Fill = new System.Windows.Media.SolidColorBrush(color),
+            Fill = new SolidColorBrush(color),
             Effect = new DropShadowEffect
             {
                 Color = color,
@@ -152,26 +152,24 @@ public sealed class TakeoverHudWindow : OverlayWindowBase
             Text = target,
             FontSize = 20,
             FontWeight = FontWeights.SemiBold,
-            Foreground = System.Windows.Media.Brushes.White,
+            Foreground = Brushes.White,
             VerticalAlignment = VerticalAlignment.Center,
         };
         var stack = new StackPanel
         {
-            Orientation = System.Windows.Controls.Orientation.Horizontal,
+            Orientation = Orientation.Horizontal,
             Margin = new Thickness(24, 16, 24, 16),
         };
         stack.Children.Add(dot);
         stack.Children.Add(new Border { Width = 11 });
         stack.Children.Add(text);
-        stack.Measure(new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity));
+        stack.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
         // Half the content height makes the corners fully rounded, giving the capsule shape.
         var radius = stack.DesiredSize.Height / 2;
-        var border = new Border
+        return new Border
         {
-            Background = new System.Windows.Media.SolidColorBrush(
-                System.Windows.Media.Color.FromArgb(230, 32, 32, 36)),
-            BorderBrush = new System.Windows.Media.SolidColorBrush(
-                color with { A = 102 }),
+            Background = new SolidColorBrush(Color.FromArgb(230, 32, 32, 36)),
+            BorderBrush = new SolidColorBrush(color with { A = 102 }),
             BorderThickness = new Thickness(1.5),
             CornerRadius = new CornerRadius(radius),
             Child = stack,
@@ -182,6 +180,5 @@ public sealed class TakeoverHudWindow : OverlayWindowBase
                 Opacity = 0.4,
             },
         };
-        return border;
     }
 }
